@@ -74,7 +74,7 @@ namespace Wayfarer.Core
             // row 4.
             if(actions==null||actions.Count!=4)throw new ArgumentException("Main navigation is exact.",nameof(actions));
             var s=new List<PanelSlot>(Header());
-            for(int i=0;i<4;i++)s.Add(new PanelSlot("Action"+i,SlotKind.Button,new PanelRect(Left,68+i*Row,Inner,ButtonHeight),i,0,4));
+            for(int i=0;i<4;i++)s.Add(new PanelSlot(actions[i],SlotKind.Button,new PanelRect(Left,68+i*Row,Inner,ButtonHeight),i,0,4));
             s.Add(new PanelSlot("Close",SlotKind.Button,new PanelRect(Left,252,Inner,ButtonHeight),4,0,4));
             return new PanelScreen("main",300,4,s);
         }
