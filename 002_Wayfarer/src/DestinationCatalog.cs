@@ -46,7 +46,7 @@ internal sealed class DestinationCatalog
         var profile=Game.instance?.GetPlayerProfile();
         switch(category)
         {
-            case Wayfarer.Core.Category.Death:
+            case Wayfarer.Core.Category.Grave:
                 if(profile!=null&&profile.HaveDeathPoint())result.Add(Make("death",category,"death",profile.GetDeathPoint()));
                 if(Player.m_localPlayer)
                     foreach(var grave in Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
@@ -100,7 +100,7 @@ internal sealed class DestinationCatalog
             if(!plugin.CanAdvanced)return false;
             // Any id that is not a boat or player id is looked up among deaths, which covers both
             // "death" and "grave:" ids.
-            var category=id.StartsWith("boat:")?Wayfarer.Core.Category.Boat:id.StartsWith("player:")?Wayfarer.Core.Category.Player:Wayfarer.Core.Category.Death;
+            var category=id.StartsWith("boat:")?Wayfarer.Core.Category.Boat:id.StartsWith("player:")?Wayfarer.Core.Category.Player:Wayfarer.Core.Category.Grave;
             d=List(category).FirstOrDefault(item=>item.Id==id);if(d==null)return false;
         }
         // The category check runs after resolving, so bed and stones are refused with the plugin's

@@ -92,14 +92,9 @@ internal sealed class MapUi
     }
     private Wayfarer.Core.PanelScreen MainLayout()
     {
-        var labels=new List<string>();
-        if(p.CanUse(Wayfarer.Core.Category.Bed))labels.Add("Bed");
-        if(p.CanUse(Wayfarer.Core.Category.Stones))labels.Add("Stones");
-        if(p.CanUse(Wayfarer.Core.Category.Map))labels.Add("Map");
-        if(p.CanAdvanced)labels.Add("Advanced");
-        return Wayfarer.Core.PanelLayout.Main(labels);
+        return Wayfarer.Core.PanelLayout.Main(p.Presentation,Wayfarer.Core.PanelLayout.MainActions);
     }
-    private Wayfarer.Core.Category[] Categories => new[]{Wayfarer.Core.Category.Boat,Wayfarer.Core.Category.Death,Wayfarer.Core.Category.Player}.Where(p.CanUse).ToArray();
+    private Wayfarer.Core.Category[] Categories => new[]{Wayfarer.Core.Category.Boat,Wayfarer.Core.Category.Grave,Wayfarer.Core.Category.Player}.Where(p.CanUse).ToArray();
     private Wayfarer.Core.PanelScreen PickerLayout()
     {
         var categories=Categories;
@@ -108,14 +103,14 @@ internal sealed class MapUi
         // The requested page is clamped by the paging result, so a list that shrank cannot leave
         // the page index past the end.
         var paging=Wayfarer.Core.PanelLayout.Page(p.Catalog.List(category).Count,page);page=paging.Page;
-        return Wayfarer.Core.PanelLayout.Picker(categories.Length,paging.ShownRows);
+        return Wayfarer.Core.PanelLayout.Picker(categories.Length,paging.Shown);
     }
     private void Main(Wayfarer.Core.PanelScreen layout)
     {
         if(layout.Has("Bed"))Button(layout,"Bed",p.T("bed"),()=>p.Teleports.TryTeleport("bed"));
         if(layout.Has("Stones"))Button(layout,"Stones",p.T("stones"),()=>p.Teleports.TryTeleport("stones"));
-        if(layout.Has("Map"))Button(layout,"Map",p.T(p.State.Armed?"armed":"anywhere"),()=>{p.State.Arm();if(p.State.Armed)p.Report("pick");});
-        if(layout.Has("Advanced"))Button(layout,"Advanced",p.T("destinations"),()=>{p.State.OpenPicker();screen="picker";page=0;});
+        if(layout.Has("Map"))Button(layout,"Map",p.T(p.State.Armed?"armed":"anywhere"),()=>{if(!p.CanUse(Wayfarer.Core.Category.Map)){p.Refuse(Wayfarer.Core.Category.Map);return;}p.State.Arm();if(p.State.Armed)p.Report("pick");});
+        if(layout.Has("Advanced"))Button(layout,"Advanced",p.T("destinations"),()=>{if(!p.CanAdvanced){p.Refuse(Wayfarer.Core.Category.Boat);return;}p.State.OpenPicker();screen="picker";page=0;});
         if(layout.Has("PolicyDenied"))Text(layout,"PolicyDenied",p.T("teleportdisabled"),16);
     }
     private void Picker(Wayfarer.Core.PanelScreen layout)
@@ -129,12 +124,12 @@ internal sealed class MapUi
         {
             Focus(layout["Category"+index],controls[index]);
             KitTooltip.Set(controls[index].gameObject,p.T(categories[index].ToString().ToLowerInvariant()),
-                p.T(categories[index]==Wayfarer.Core.Category.Boat?"boathelp":categories[index]==Wayfarer.Core.Category.Death?"deathhelp":"playerhelp"));
+                p.T(categories[index]==Wayfarer.Core.Category.Boat?"boathelp":categories[index]==Wayfarer.Core.Category.Grave?"deathhelp":"playerhelp"));
         }
-        Text(layout,"Help",p.T(category==Wayfarer.Core.Category.Boat?"boathelp":category==Wayfarer.Core.Category.Death?"deathhelp":"playerhelp"),14);
+        Text(layout,"Help",p.T(category==Wayfarer.Core.Category.Boat?"boathelp":category==Wayfarer.Core.Category.Grave?"deathhelp":"playerhelp"),14);
         var destinations=p.Catalog.List(category);var paging=Wayfarer.Core.PanelLayout.Page(destinations.Count,page);
         if(layout.Has("Empty"))Text(layout,"Empty",p.T("none"),16);
-        for(int row=0;row<paging.ShownRows;row++)
+        for(int row=0;row<paging.Shown;row++)
         {
             // The constant 6 must match the rows per page that PanelLayout.Page uses; for example,
             // page 2 row 3 is item 15.
@@ -143,15 +138,15 @@ internal sealed class MapUi
             string label=p.T(destination.LabelKey)+(string.IsNullOrEmpty(destination.Name)?"":" · "+destination.Name)+(destination.IsLastKnown?" · "+p.T("lastknown"):"");
             // Graves share one label key, so their position in the list (starting at 1) tells them
             // apart.
-            if(destination.Category==Wayfarer.Core.Category.Death&&destination.Id!="death")label+=" · "+(destinationIndex+1).ToString();
+            if(destination.Category==Wayfarer.Core.Category.Grave&&destination.Id!="death")label+=" · "+(destinationIndex+1).ToString();
             // Only the id is captured; TryTeleport resolves it again, so a destination that is
             // gone by the time of the click fails there.
             var control=Button(layout,"Destination"+row,label,()=>p.Teleports.TryTeleport(destination.Id));
             if(control)KitTooltip.Set(control.gameObject,p.T(category.ToString().ToLowerInvariant()),label+"\n"+p.T("destination_help"));
         }
         Button(layout,"Previous","‹",()=>{page=Mathf.Max(0,page-1);signature="";});
-        Text(layout,"Page",$"{paging.Page+1} / {paging.Pages}",16).alignment=TextAlignmentOptions.Center;
-        Button(layout,"Next","›",()=>{page=Mathf.Min(paging.Pages-1,page+1);signature="";});
+        Text(layout,"Page",$"{paging.Page+1} / {paging.PageCount}",16).alignment=TextAlignmentOptions.Center;
+        Button(layout,"Next","›",()=>{page=Mathf.Min(paging.PageCount-1,page+1);signature="";});
         Button(layout,"Refresh",p.T("refresh"),()=>signature="");
         Button(layout,"Cancel",p.T("cancel"),()=>{p.State.Close();screen="main";signature="";});
     }
@@ -191,7 +186,7 @@ internal sealed class MapUi
         "Advanced"=>p.T("cheathelp"),
         "Previous"=>p.T("previous_help"),
         "Next"=>p.T("next_help"),
-        "Refresh"=>p.T(category==Wayfarer.Core.Category.Boat?"boathelp":category==Wayfarer.Core.Category.Death?"deathhelp":"playerhelp"),
+        "Refresh"=>p.T(category==Wayfarer.Core.Category.Boat?"boathelp":category==Wayfarer.Core.Category.Grave?"deathhelp":"playerhelp"),
         "Cancel"=>p.T("back_help"),
         _=>p.T("destination_help")
     };
@@ -200,7 +195,7 @@ internal sealed class MapUi
         if(!slot.Focusable)return;
         // A control spanning several layout cells is registered under each of them, so navigation
         // from any side lands on it.
-        foreach(var cell in slot.Cells())focusables[new GridCell(cell.X,cell.Y)]=control;
+        foreach(var cell in slot.Cells())focusables[new GridCell(cell.Column,cell.Row)]=control;
         // The cached navigator size came from the old focus map, so it is dropped and rebuilt when
         // next needed.
         navigator=null;

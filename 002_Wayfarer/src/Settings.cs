@@ -50,3 +50,24 @@ namespace Wayfarer
         }
     }
 }
+namespace Wayfarer
+{
+    internal enum FogMode { Padrao, Reduzida, Desativada }
+    internal enum GrassMode { Padrao, Reduzida, Desativada }
+    /// <summary>
+    /// The client settings of the teleport side; the keys are Core's ConfigurationKeys.
+    /// </summary>
+    internal sealed class Options
+    {
+        internal const string Section = "General";
+        internal readonly ConfigEntry<bool> Enabled, CloseMap, ShowMessages, TombstoneHints; internal readonly ConfigEntry<string> Language;
+        internal Options(CrucibleIntegration.CrucibleServices integration, ConfigFile config)
+        {
+            Enabled=integration.Bind(config,Section,Core.ConfigurationKeys.Enabled,true,new ConfigDescription("Turns Wayfarer travel and tombstone hints on or off."));
+            Language=integration.Bind(config,Section,Core.ConfigurationKeys.Language,"Auto",new ConfigDescription("Language of the map panel; Auto follows the game.",new AcceptableValueList<string>(Core.WayfarerLanguages.Settings)));
+            CloseMap=integration.Bind(config,Section,Core.ConfigurationKeys.CloseMap,true,new ConfigDescription("Returns the map to small after a teleport."));
+            ShowMessages=integration.Bind(config,Section,Core.ConfigurationKeys.Messages,true,new ConfigDescription("Shows teleport messages in the centre of the screen."));
+            TombstoneHints=integration.Bind(config,Section,Core.ConfigurationKeys.TombstoneHints,Core.TombstoneHints.DefaultEnabled,new ConfigDescription("Shows how and when the player died on the grave."));
+        }
+    }
+}

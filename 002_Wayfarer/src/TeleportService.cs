@@ -29,13 +29,13 @@ namespace Wayfarer
         /// Map clicks carry no reliable height, so y is fixed at 30 and the landing check corrects
         /// it after arrival.
         /// </summary>
-        internal void ToMap(Vector3 position) { position.y = 30f; Start(position, Category.LocalMap, "map", false); }
+        internal void ToMap(Vector3 position) { position.y = 30f; Start(position, Category.Map, "map", false); }
         internal void TryTeleport(string id)
         {
             if (!p.CanTeleport) { p.Report(p.TeleportRefusal()); return; }
             if (!p.Catalog.TryResolve(id, out var entry, out var reason) || entry == null) { p.Report(reason); return; }
             Vector3 pos = new Vector3(entry.X, entry.Y, entry.Z);
-            if (entry.Category == Category.LocalMap || entry.Category == Category.ShoutPortal) pos.y = 30f;
+            if (entry.Category == Category.Map || entry.Category == Category.Stones) pos.y = 30f;
             Start(pos, entry.Category, entry.Id, entry.IsLastKnown);
         }
         private TeleportActorFacts? Actor()
@@ -91,9 +91,9 @@ namespace Wayfarer
             // A grant that arrives after the player or request is gone is still acknowledged, as
             // not accepted.
             if (actor == null || request == null || lifecycle == null || !player) { Acknowledge(grant, false); return; }
-            if (grant.Category != Category.LocalMap && !p.Catalog.TryResolve(grant.DestinationId, out _, out _)) { lifecycle.Cancel(); Acknowledge(grant, false); p.Report("unavailable"); return; }
+            if (grant.Category != Category.Map && !p.Catalog.TryResolve(grant.DestinationId, out _, out _)) { lifecycle.Cancel(); Acknowledge(grant, false); p.Report("unavailable"); return; }
             Vector3 target = new Vector3(grant.X, grant.Y, grant.Z);
-            if (grant.Category == Category.WaygatePortal || grant.Category == Category.AllianceBed)
+            if (grant.Category == Category.Boat || grant.Category == Category.Player)
             {
                 if (!LandingResolver.TryResolve(target, out target)) { lifecycle.Cancel(); Acknowledge(grant, false); p.Report("unsafe"); return; }
             }

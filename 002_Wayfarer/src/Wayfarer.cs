@@ -138,7 +138,25 @@ namespace Wayfarer
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.zalratix.wayfarer"; internal static Plugin Instance; internal Settings Settings; internal ConfigPanel Menu; internal SlotPanel Slots; internal OrganizeButton Organize; internal HudClock Clock; Harmony harmony; float nextTick; internal bool InventoryConflict, LootConflict, RepairConflict, IntroConflict; internal string Conflicts = "";
-        void Awake() { Instance=this; Settings=new Settings(Config); Menu=new ConfigPanel(this); Slots=new SlotPanel(this); Organize=new OrganizeButton(this); Clock=new HudClock(this); DetectConflicts(); harmony=new Harmony(Guid); harmony.PatchAll(); Logger.LogInfo("Wayfarer 1.0.4 carregado. Menu: "+Settings.MenuKey.Value); }
+        internal CrucibleIntegration.CrucibleServices Integration; internal Options Options; internal Core.SelectionState State; internal DestinationCatalog Catalog; internal TeleportService Teleports; internal Core.ProductPresentation Presentation; MapUi map;
+        static readonly Core.Category[] Categories = (Core.Category[])Enum.GetValues(typeof(Core.Category));
+        /// <summary>The connected world's id; 0 outside a world.</summary>
+        internal long World => ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0;
+        internal bool CanTeleport => Options.Enabled.Value && Integration.EffectivePolicy.AllowTeleport;
+        internal bool CanUse(Core.Category category) => CanTeleport && Integration.EffectivePolicy.AllowsCategory(category, Integration.TravelCheats);
+        internal bool CanAdvanced => Categories.Any(c => Core.TeleportAuthorization.Advanced(c) && CanUse(c));
+        /// <summary>Never null: with the plug-in disabled the refusal is the teleport-disabled code.</summary>
+        internal string Refusal(Core.Category category) => (Options.Enabled.Value ? Integration.EffectivePolicy.Refusal(category, Integration.TravelCheats) : null) ?? Core.TeleportRefusals.TeleportDisabled;
+        internal string TeleportRefusal() => Core.TeleportRefusals.TeleportDisabled;
+        internal void Refuse(Core.Category category) => Report(Refusal(category));
+        internal void Report(string code) { if (Options.ShowMessages.Value) Player.m_localPlayer?.Message(MessageHud.MessageType.Center, T(code)); }
+        internal void Error(Exception error) => Integration.Error(error);
+        internal string Language => Options.Language.Value == "Auto" ? Core.WayfarerLanguages.Normalize(Localization.instance?.GetSelectedLanguage() ?? "English") : Options.Language.Value;
+        internal string T(string key) => Integration.Text(key, Language);
+        Core.NavigationSnapshot Navigation() => new Core.NavigationSnapshot(World != 0, CanAdvanced, Categories.Where(CanUse));
+        void Awake() { Instance=this; Settings=new Settings(Config);
+            Integration=new CrucibleIntegration.CrucibleServices(ZalraRia.Cyribex.Crucible.ProductRegistration.Register(Core.CyribexIntegration.Metadata()), Info.Metadata, Config, Logger, Navigation); Options=new Options(Integration, Config); var ui=Core.CyribexIntegration.Ui(); Presentation=new Core.ProductPresentation(ui.Title, ui.Brand); State=new Core.SelectionState(); Catalog=new DestinationCatalog(this); Teleports=new TeleportService(this); map=new MapUi(this);
+            Menu=new ConfigPanel(this); Slots=new SlotPanel(this); Organize=new OrganizeButton(this); Clock=new HudClock(this); DetectConflicts(); harmony=new Harmony(Guid); harmony.PatchAll(); Logger.LogInfo("Wayfarer 1.0.4 carregado. Menu: "+Settings.MenuKey.Value); }
         /// <summary>
         /// Detection runs again here because plugins loaded after Awake are only listed once the
         /// chainloader has finished.
@@ -158,6 +176,7 @@ namespace Wayfarer
         }
         void Update()
         {
+            State.ChangeWorld(World); State.SetEnabled(Options.Enabled.Value); State.SetAdvanced(CanAdvanced); Integration.Update(); Teleports.UpdateLanding(); map.Refresh();
             Menu.Tick();
             // Inventory and visual features are polled four times per second on unscaled time, so
             // a paused game does not stop them.
@@ -167,6 +186,6 @@ namespace Wayfarer
                 if (!ConfigPanel.Busy() || InventoryGui.IsVisible()) InventoryFeatures.QuickStore(); }
         }
         void LateUpdate() { Menu.LateTick(); Slots.Tick(); Organize.Tick(); Clock.Tick(); }
-        void OnDestroy() { Menu?.Dispose(); Slots?.Dispose(); Organize?.Dispose(); Clock?.Dispose(); harmony?.UnpatchSelf(); if (Instance==this) Instance=null; }
+        void OnDestroy() { map?.Destroy(); Teleports?.Dispose(); Integration?.Dispose(); Menu?.Dispose(); Slots?.Dispose(); Organize?.Dispose(); Clock?.Dispose(); harmony?.UnpatchSelf(); if (Instance==this) Instance=null; }
     }
 }

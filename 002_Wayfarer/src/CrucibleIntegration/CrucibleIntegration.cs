@@ -36,7 +36,7 @@ public sealed class CrucibleServices : IDisposable
     private IReadOnlyCollection<Wayfarer.Core.Category> PlayerCategories()
     {
         var categories = new List<Wayfarer.Core.Category>();
-        if (CyribexMischief.PlayersMay(stones)) categories.Add(Wayfarer.Core.Category.Stone);
+        if (CyribexMischief.PlayersMay(stones)) categories.Add(Wayfarer.Core.Category.Stones);
         if (CyribexMischief.PlayersMay(map)) categories.Add(Wayfarer.Core.Category.Map);
         if (CyribexMischief.PlayersMay(boat)) categories.Add(Wayfarer.Core.Category.Boat);
         if (CyribexMischief.PlayersMay(grave)) categories.Add(Wayfarer.Core.Category.Grave);

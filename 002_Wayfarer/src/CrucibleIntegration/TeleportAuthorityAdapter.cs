@@ -28,7 +28,7 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
         Func<TeleportPolicy> policy)
     {
         this.policy = policy;
-        authorization = Plugin.Services.Operations.Register(
+        authorization = ZalraRia.Cyribex.Crucible.Plugin.Services.Operations.Register(
             owner,
             new OperationDescriptor("cyribex.wayfarer.teleport.authorize",
                                      new Version(1, 0)),
@@ -36,7 +36,7 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
             Authorize);
         try
         {
-            completion = Plugin.Services.Operations.Register(
+            completion = ZalraRia.Cyribex.Crucible.Plugin.Services.Operations.Register(
                 owner,
                 new OperationDescriptor("cyribex.wayfarer.teleport.complete",
                                          new Version(1, 0)),
@@ -52,8 +52,8 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
 
     private void Reset()
     {
-        if (generation == Plugin.Session.Generation) return;
-        generation = Plugin.Session.Generation;
+        if (generation == ZalraRia.Cyribex.Crucible.Plugin.Session.Generation) return;
+        generation = ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
         ledger.Reset();
         nextAuthorization.Clear();
     }
@@ -162,21 +162,21 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
     {
         string id = request.DestinationId;
         var position = new Vector3(request.X, request.Y, request.Z);
-        if (request.Category == Category.BEACON)
+        if (request.Category == Category.Map)
         {
             if (id != "map") return Invalid();
             return Facts(position);
         }
-        if (request.Category == Category.BED)
+        if (request.Category == Category.Bed)
         {
             if (id != "bed") return Invalid();
             return Facts(position);
         }
-        if (request.Category == Category.DEATH_SICKNESS && id == "death")
+        if (request.Category == Category.Grave && id == "death")
         {
             return Facts(position);
         }
-        if (request.Category == Category.MAP_PIN)
+        if (request.Category == Category.Stones)
         {
             if (id != "stones" || !ZoneSystem.instance)
                 return Invalid();
@@ -188,7 +188,7 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
                 return Invalid();
             return Facts(new Vector3(icon.x, 30f, icon.z));
         }
-        if (request.Category == Category.PEER)
+        if (request.Category == Category.Player)
         {
             ZNet? net = ZNet.instance;
             if (net == null) return Invalid();
@@ -213,7 +213,7 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
             }
             return Invalid();
         }
-        if (request.Category == Category.DEATH_SICKNESS &&
+        if (request.Category == Category.Grave &&
             id.StartsWith("grave:", StringComparison.Ordinal))
         {
             ZDO? grave = DestinationRecord(id, "grave:");
@@ -227,7 +227,7 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
                 return Facts(grave.GetPosition());
             }
         }
-        if (request.Category == Category.VEHICLE &&
+        if (request.Category == Category.Boat &&
             id.StartsWith("boat:", StringComparison.Ordinal))
         {
             ZDO? boat = DestinationRecord(id, "boat:");
