@@ -186,6 +186,6 @@ namespace Wayfarer
                 if (!ConfigPanel.Busy() || InventoryGui.IsVisible()) InventoryFeatures.QuickStore(); }
         }
         void LateUpdate() { Menu.LateTick(); Slots.Tick(); Organize.Tick(); Clock.Tick(); }
-        void OnDestroy() { map?.Destroy(); Teleports?.Dispose(); Integration?.Dispose(); Menu?.Dispose(); Slots?.Dispose(); Organize?.Dispose(); Clock?.Dispose(); harmony?.UnpatchSelf(); if (Instance==this) Instance=null; }
+        void OnDestroy() { map?.Destroy(); Teleports?.Dispose(); Integration?.Dispose(); Menu?.Dispose(); Slots?.Dispose(); Organize?.Dispose(); Clock?.Dispose(); harmony?.UnpatchAll(Guid); if (Instance==this) Instance=null; }
     }
 }
