@@ -117,10 +117,10 @@ namespace ZalraRia.Cyribex.Crucible
     public sealed class CyribexLog
     {
         private readonly ManualLogSource logger;
-        private CyribexLog(ManualLogSource logger, string name) { this.logger = logger; Name = name; }
-        public string Name { get; }
+        private CyribexLog(ManualLogSource logger) => this.logger = logger;
+        // The plug-in's log source already carries its name.
         public static CyribexLog For(ManualLogSource logger, string name) =>
-            new CyribexLog(logger ?? throw new ArgumentNullException(nameof(logger)), name);
+            new CyribexLog(logger ?? throw new ArgumentNullException(nameof(logger)));
         public void Info(string message) => logger.LogInfo(message);
         public void Error(object error) => logger.LogError(error);
     }
