@@ -225,7 +225,7 @@ public class Player : Humanoid
     public void OnSpawned(bool spawnValkyrie)
     {
         Debug.Log($"{m_playerName} spawned at {transform.position}");
-        if (spawnValkyrie && Game.instance) Game.instance.StartIntro();
+        if (spawnValkyrie && Game.instance) Game.instance.SpawnValkyrie();
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInventorySize(int rows)

@@ -22,7 +22,7 @@ public static class GameHost
         BuildMinimap(); BuildInventoryGui(); BuildHud();
     }
 
-    // The local player (inventory 8 x 4), replacing the previous one, with its record, profile and entry in the player list; a profile with saved data is loaded.
+    // The local player (inventory 8 x 4), replacing the previous one, with its record, profile and entry in the player list; a profile with saved data is loaded; a first spawn starts the intro.
     public static Player LocalPlayer(string name = "Viking", long playerId = 1L, Vector3 position = default, bool firstSpawn = false)
     {
         if (Player.m_localPlayer) Object.Destroy(Player.m_localPlayer.gameObject);
@@ -35,6 +35,7 @@ public static class GameHost
         else game.m_playerProfile.LoadPlayerData(player);
         ZNet.instance.m_players.RemoveAll(p => p.m_name == name);
         ZNet.instance.m_players.Add(new ZNet.PlayerInfo { m_name = name, m_characterID = player.GetZDOID(), m_publicPosition = true, m_position = position });
+        if (firstSpawn) game.StartIntro();
         player.OnSpawned(firstSpawn);
         return player;
     }

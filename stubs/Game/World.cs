@@ -17,8 +17,9 @@ public class Game : MonoBehaviour
     public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => m_playerProfile?.IncrementStat(stat, amount);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { if (m_introLeft > 0f && (m_introLeft -= Time.deltaTime) <= 0f) EndIntro("ended"); }
-    // The first arrival in a world: a Valkyrie carries the player in for twenty seconds.
-    internal void StartIntro() { m_introLeft = 20f; m_valkyrie = new GameObject("Valkyrie"); Debug.Log("Intro: a Valkyrie carries the player in"); }
+    // A new character's first arrival: the intro plays for twenty seconds, and a Valkyrie may carry the player in.
+    internal void StartIntro() { m_introLeft = 20f; Debug.Log("Intro playing"); }
+    internal void SpawnValkyrie() { m_valkyrie = new GameObject("Valkyrie"); Debug.Log("A Valkyrie carries the player in"); }
     public bool InIntro(bool includeValkyrie) => m_introLeft > 0f || includeValkyrie && m_valkyrie;
     public void SkipIntro() { if (InIntro(true)) EndIntro("skipped"); }
     void EndIntro(string how) { m_introLeft = 0f; if (m_valkyrie) Destroy(m_valkyrie); Debug.Log("Intro " + how); }
