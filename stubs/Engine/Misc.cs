@@ -119,7 +119,7 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
     }
 
-    // Plain physics: a flat ground at GroundHeight (NaN = none) and the colliders the host placed for overlap queries.
+    // Plain physics: a flat ground at GroundHeight (NaN = none) and the colliders the host placed for overlap queries, found where their bounds are.
     public static class Physics
     {
         static readonly List<Collider> overlaps = new List<Collider>();
@@ -136,7 +136,15 @@ namespace UnityEngine
             hit.point = new Vector3(origin.x + dir.x * dist, GroundHeight, origin.z + dir.z * dist); hit.normal = Vector3.up; hit.distance = dist; hit.collider = Ground;
             return true;
         }
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => overlaps.Where(c => c).ToArray();
+        // A placed collider overlaps when its bounds meet the capsule's box: its two end centres, grown by the radius.
+        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            overlaps.Where(c => c && Meets(c.bounds, point0, point1, radius)).ToArray();
+        static bool Meets(Bounds b, Vector3 p0, Vector3 p1, float r)
+        {
+            Vector3 lo = b.center - b.size * .5f, hi = b.center + b.size * .5f;
+            return lo.x <= Math.Max(p0.x, p1.x) + r && hi.x >= Math.Min(p0.x, p1.x) - r && lo.y <= Math.Max(p0.y, p1.y) + r
+                && hi.y >= Math.Min(p0.y, p1.y) - r && lo.z <= Math.Max(p0.z, p1.z) + r && hi.z >= Math.Min(p0.z, p1.z) - r;
+        }
         internal static void Reset() { GroundHeight = 0; overlaps.Clear(); ground = null; }
     }
 
