@@ -173,7 +173,7 @@ public class Player : Humanoid
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
     public List<Food> GetFoods() => m_foods;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
+    public float GetMaxCarryWeight() => m_maxCarryWeight + m_inventory.GetAllItems().Where(i => i.m_equipped).Sum(i => i.m_shared.m_carryBonus); // equipped items add their bonus
 
     // A distant teleport fades out, waits for the target area to load, then puts the player there.
     public bool IsTeleporting() => m_teleporting;

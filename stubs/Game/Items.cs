@@ -17,7 +17,7 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = ""; public ItemType m_itemType = ItemType.Misc; public int m_maxStackSize = 1, m_maxQuality = 1;
-            public float m_weight = 1f, m_food, m_foodStamina, m_foodEitr, m_foodBurnTime = 1800f, m_foodEatAnimTime = 1f, m_armor, m_equipDuration;
+            public float m_weight = 1f, m_food, m_foodStamina, m_foodEitr, m_foodBurnTime = 1800f, m_foodEatAnimTime = 1f, m_armor, m_equipDuration, m_carryBonus;
             public float m_maxDurability = 100f, m_durabilityPerLevel = 50f, m_useDurabilityDrain = 1f;
             public bool m_useDurability, m_canBeRepaired = true; public string m_repairStation = "";
             public Skills.SkillType m_skillType = Skills.SkillType.None; public Sprite[] m_icons = new Sprite[0];
