@@ -36,10 +36,14 @@ public abstract class PluginHost : IDisposable
         return LocalPlayer = GameHost.LocalPlayer("Viking", 1, new Vector3(10f, 32f, 10f));
     }
 
-    /// <summary>Loads the plug-in; an optional config text is written first, as a saved file would be.</summary>
+    /// <summary>
+    /// Loads the plug-in beside the UI helper it depends on; an optional config text is written
+    /// first, as a saved file would be.
+    /// </summary>
     protected Plugin Load(string config = null)
     {
         if (config != null) File.WriteAllText(ConfigFile, config);
+        Chainloader.Register("com.jotunn.jotunn", "Jotunn", "2.30.0");
         Plugin = (Plugin)Chainloader.Load(typeof(Plugin)).Single();
         return Plugin;
     }
