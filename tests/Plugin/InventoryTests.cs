@@ -156,8 +156,9 @@ public sealed class InventoryTests : PluginHost
         Assert.NotNull(panel);
         Assert.True(Bounds(panel).xMin >= Bounds(InventoryGui.instance.m_player).xMax);
         var texts = panel.GetComponentsInChildren<Text>().Select(t => t.text).ToList();
-        Assert.Subset(texts.ToHashSet(), new[] { "EQUIPAMENTOS", "COMIDAS", "POÇÕES", "MUNIÇÕES", "Peitoral", "Poção 1", "Munição 1", "Z", "X", "C" }.ToHashSet());
-        Assert.DoesNotContain("Cabeça", texts);
+        Assert.Subset(texts.ToHashSet(), new[] { "EQUIPAMENTOS", "COMIDAS", "POÇÕES", "MUNIÇÕES", "Peitoral", "Num1", "Z", "X", "C" }.ToHashSet());
+        Assert.DoesNotContain("Cabeça", texts); Assert.DoesNotContain("Poção 1", texts);
+        Assert.Contains(panel.GetComponentsInChildren<Image>(), i => i.name == "Icon" && i.sprite?.name == "slot-potion.png");
         var elements = panel.GetComponentsInChildren<InventoryElement>();
         Assert.Equal(15, elements.Length);
         var potion = elements.Single(e => e.m_pos == At(6, 4)).m_tooltip;
