@@ -145,6 +145,7 @@ public static class GameHost
         var armor = Ui("Armor", root, 710f, 100f, 90f, 60f); gui.m_armor = Ui<TextMeshProUGUI>("ac", armor, 0f, 0f, 90f, 60f);
         var weight = Ui("Weight", root, 710f, 170f, 90f, 60f); Ui<Image>("bkg", weight, 0f, 0f, 90f, 60f); gui.m_weight = Ui<TextMeshProUGUI>("weight", weight, 0f, 0f, 90f, 60f);
         gui.m_container = Ui("Container", root, 100f, 440f, 600f, 310f); gui.m_containerGrid = Grid("ContainerGrid", gui.m_container);
+        gui.m_takeAllButton = Ui<Button>("TakeAll", gui.m_container, 610f, 15f, 120f, 40f); Ui<Text>("Text", gui.m_takeAllButton.transform, 0f, 0f, 120f, 40f).text = "Take all";
         gui.m_crafting = Ui("Crafting", root, 1300f, 100f, 500f, 700f);
         var prefab = Ui("InventoryElement", null, 0f, 0f, 64f, 64f).gameObject; prefab.SetActive(false);
         prefab.AddComponent<Image>(); var element = prefab.AddComponent<InventoryElement>(); element.m_tooltip = prefab.AddComponent<UITooltip>();

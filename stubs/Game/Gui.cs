@@ -106,9 +106,10 @@ public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     public GameObject m_inventoryRoot; public RectTransform m_player, m_container, m_crafting;
-    public TMP_Text m_weight, m_armor; public InventoryGrid m_playerGrid, m_containerGrid;
+    public TMP_Text m_weight, m_armor; public InventoryGrid m_playerGrid, m_containerGrid; public Button m_takeAllButton;
     private Container m_currentContainer; private Inventory m_dragInventory; private GameObject m_dragGo; private ItemData m_dragItem; private int m_dragAmount = 1;
     void Awake() => instance = this;
+    void Start() { if (m_takeAllButton) m_takeAllButton.onClick.AddListener(OnTakeAll); }
     void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance && instance.m_inventoryRoot && instance.m_inventoryRoot.activeSelf;
     void Hook() { if (m_playerGrid) m_playerGrid.m_onSelected = OnSelectedItem; if (m_containerGrid) m_containerGrid.m_onSelected = OnSelectedItem; }

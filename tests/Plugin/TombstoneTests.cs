@@ -147,7 +147,7 @@ public sealed class TombstonePluginTests : PluginHost, IDisposable
     public void EmptyingTheOwnGraveRemovesItsDeathPinLeavesAnotherAuthorsAndTellsTheLarder()
     {
         Start(); Provide(Larder);
-        string[] ways = { "take-all", "inventory take-all", "drag", "move" };
+        string[] ways = { "take-all", "take-all button", "drag", "move" };
         for (int i = 0; i < ways.Length; i++)
         {
             var grave = Die(40f * i); told = null; int carried = grave.GetComponent<Container>().GetInventory().CountItems(null);
@@ -155,7 +155,14 @@ public sealed class TombstonePluginTests : PluginHost, IDisposable
             Assert.Equal(2, DeathPins(grave).Length);
 
             if (ways[i] == "take-all") grave.Interact(LocalPlayer, false, false);
-            else if (ways[i] == "inventory take-all") typeof(InventoryGui).GetMethod("OnTakeAll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Open(grave), null);
+            else if (ways[i] == "take-all button")
+            {
+                // Another player's grave on the same spot is emptied too, and every pin stays.
+                var other = GameHost.Grave(grave.transform.position, "Bob", 2, GameHost.Item("Resin", stack: 3)); carried += 3;
+                Open(other).m_takeAllButton.onClick.Invoke();
+                Assert.Equal((0, 2, null), (Items(other), DeathPins(grave).Length, told));
+                Open(grave).m_takeAllButton.onClick.Invoke();
+            }
             else
             {
                 // A partial take leaves the pin and tells nobody; taking the last item does.
@@ -167,6 +174,7 @@ public sealed class TombstonePluginTests : PluginHost, IDisposable
             Assert.Equal((0, carried), (Items(grave), LocalPlayer.GetInventory().CountItems(null)));
             Assert.Same(foreign, Assert.Single(DeathPins(grave)));
             Assert.Equal($"42/1/{Id(grave)};", told);
+            Frames(2); Assert.True(grave == null);
         }
     }
 
