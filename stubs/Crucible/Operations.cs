@@ -105,11 +105,30 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class OperationRegistry
     {
-        internal abstract class Entry { internal ProductRegistration Owner; internal OperationDescriptor Descriptor; }
+        internal abstract class Entry
+        {
+            internal ProductRegistration Owner; internal OperationDescriptor Descriptor;
+            internal abstract (OperationState State, string Code, byte[] Reply) Serve(AuthorityContext context, byte[] request);
+        }
         internal sealed class Entry<TRequest, TReply> : Entry
         {
             internal IOperationCodec<TRequest, TReply> Codec;
             internal Func<AuthorityContext, TRequest, OperationExecution<TReply>> Handler;
+
+            // The authority's work for any sender: decode the request, run the handler, encode its reply.
+            internal override (OperationState State, string Code, byte[] Reply) Serve(AuthorityContext context, byte[] request)
+            {
+                TRequest decoded;
+                try { decoded = Codec.DecodeRequest(request); }
+                catch (Exception error) { Shared.Log.LogWarning($"{Descriptor.Id}: bad request: {error.Message}"); return (OperationState.Failed, "bad-request", null); }
+                OperationExecution<TReply> execution;
+                try { execution = Handler(context, decoded); }
+                catch (Exception error) { Shared.Log.LogError($"{Descriptor.Id}: handler failed: {error}"); return (OperationState.Failed, "handler-error", null); }
+                if (execution == null) return (OperationState.Failed, "no-execution", null);
+                if (!execution.Succeeded) return (OperationState.Rejected, execution.Code, null);
+                try { return (OperationState.Complete, null, Codec.EncodeReply(execution.Reply)); }
+                catch (Exception error) { Shared.Log.LogWarning($"{Descriptor.Id}: bad reply: {error.Message}"); return (OperationState.Failed, "bad-reply", null); }
+            }
         }
         private readonly Dictionary<string, Entry> entries = new Dictionary<string, Entry>();
 
@@ -139,10 +158,15 @@ namespace ZalraRia.Cyribex.Crucible
         }
     }
 
-    // No network exists here: only the authority (single player or host) can serve a request, and it does so
-    // in-process, still going through the codec both ways as a remote call would.
+    // No network exists here: the authority (single player or host) serves its own requests in-process, and a
+    // connected peer's requests as they arrive on its connection; both go through the codec both ways as a remote
+    // call would. A client has no server to ask, so its requests stay unavailable.
     public sealed class RequestClient
     {
+        public const string RequestMethod = "Cyribex.Request", ReplyMethod = "Cyribex.Reply";
+
+        static RequestClient() => ZRpc.Register(RequestMethod, (rpc, p) => Serve(rpc, (string)p[0], (string)p[1], (byte[])p[2]));
+
         public Task<OperationResult<TReply>> InvokeAsync<TRequest, TReply>(string operationId, TRequest request,
             CancellationToken cancellation = default)
         {
@@ -160,19 +184,29 @@ namespace ZalraRia.Cyribex.Crucible
             if (net == null || !net.IsServer() || !session.AuthorityReady) return Fail(OperationState.Unavailable, "no-authority");
             if (!Plugin.Services.Operations.TryGet(operationId, out var found)) return Fail(OperationState.Unavailable, "unknown-operation");
             if (!(found is OperationRegistry.Entry<TRequest, TReply> entry)) return Fail(OperationState.Failed, "type-mismatch");
-            TRequest decoded;
-            try { decoded = entry.Codec.DecodeRequest(entry.Codec.EncodeRequest(request)); }
+            byte[] bytes;
+            try { bytes = entry.Codec.EncodeRequest(request); }
             catch (Exception error) { Shared.Log.LogWarning($"{operationId}: bad request: {error.Message}"); return Fail(OperationState.Failed, "bad-request"); }
             Player player = Player.m_localPlayer;
             string actor = player != null ? player.GetPlayerID().ToString(CultureInfo.InvariantCulture) : "";
-            var context = new AuthorityContext(actor, net.GetUID().ToString(CultureInfo.InvariantCulture), true, session);
-            OperationExecution<TReply> execution;
-            try { execution = entry.Handler(context, decoded); }
-            catch (Exception error) { Shared.Log.LogError($"{operationId}: handler failed: {error}"); return Fail(OperationState.Failed, "handler-error"); }
-            if (execution == null) return Fail(OperationState.Failed, "no-execution");
-            if (!execution.Succeeded) return Fail(OperationState.Rejected, execution.Code);
-            try { return new OperationResult<TReply>(OperationState.Complete, entry.Codec.DecodeReply(entry.Codec.EncodeReply(execution.Reply)), null); }
+            var (state, code, reply) = entry.Serve(new AuthorityContext(actor, net.GetUID().ToString(CultureInfo.InvariantCulture), true, session), bytes);
+            if (state != OperationState.Complete) return Fail(state, code);
+            try { return new OperationResult<TReply>(OperationState.Complete, entry.Codec.DecodeReply(reply), null); }
             catch (Exception error) { Shared.Log.LogWarning($"{operationId}: bad reply: {error.Message}"); return Fail(OperationState.Failed, "bad-reply"); }
+        }
+
+        // A peer's request: its connection names the sender, its game names the player it acts for. The answer goes
+        // back on the same connection as (operation, state, code, reply bytes).
+        private static void Serve(ZRpc rpc, string operationId, string actorId, byte[] request)
+        {
+            ZNet net = ZNet.instance;
+            var session = Plugin.Session;
+            ZNetPeer peer = net != null ? net.GetPeer(rpc) : null;
+            (OperationState State, string Code, byte[] Reply) answer =
+                net == null || !net.IsServer() || !session.AuthorityReady || peer == null ? (OperationState.Unavailable, "no-authority", null)
+                : !Plugin.Services.Operations.TryGet(operationId, out var entry) ? (OperationState.Unavailable, "unknown-operation", null)
+                : entry.Serve(new AuthorityContext(actorId, peer.m_uid.ToString(CultureInfo.InvariantCulture), false, session), request);
+            rpc.Invoke(ReplyMethod, operationId, answer.State, answer.Code, answer.Reply);
         }
     }
 }

@@ -121,7 +121,22 @@ public class ZNetView : MonoBehaviour
 }
 
 public class World { public long m_uid; public string m_name = "World"; }
-public class ZRpc { public bool m_admin, m_connected = true; public bool IsConnected() => m_connected; }
+// A peer's connection, in one process: the server's handlers (Register) serve what the peer's game sends (Send, made by the
+// host's part as that game would), and what the server invokes on the connection is handed back to the peer (m_received).
+public class ZRpc
+{
+    static readonly Dictionary<string, Action<ZRpc, object[]>> s_functions = new Dictionary<string, Action<ZRpc, object[]>>();
+    public bool m_admin, m_connected = true;
+    public readonly List<(string Method, object[] Parameters)> m_received = new List<(string Method, object[] Parameters)>();
+    public bool IsConnected() => m_connected;
+    public static void Register(string method, Action<ZRpc, object[]> f) => s_functions[method] = f;
+    public void Invoke(string method, params object[] parameters) { if (m_connected) m_received.Add((method, parameters)); }
+    public void Send(string method, params object[] parameters)
+    {
+        if (!m_connected) return;
+        if (s_functions.TryGetValue(method, out var f)) f(this, parameters); else Debug.LogWarning($"RPC {method} has no handler on the server");
+    }
+}
 public class ZNetPeer
 {
     public long m_uid; public string m_playerName; public ZDOID m_characterID; public Vector3 m_refPos; public bool m_publicRefPos = true, m_ready = true;
@@ -163,6 +178,7 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => m_dedicated;
     public long GetUID() => m_uid;
     public List<ZNetPeer> GetPeers() => m_peers;
+    public ZNetPeer GetPeer(ZRpc rpc) => m_peers.Find(p => p.m_rpc == rpc);
     public List<PlayerInfo> GetPlayerList() => m_players;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;

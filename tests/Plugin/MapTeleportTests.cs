@@ -31,6 +31,16 @@ public sealed class MapTeleportTests : PluginHost
     static string Said => MessageHud.Lines.LastOrDefault();
     static object Get(object owner, string field) => owner.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
+    /// <summary>Sends a request from this peer's game for its player, through the codec both ways, and reads the answer handed back.</summary>
+    static (OperationState State, string Code, TReply Reply) Ask<TRequest, TReply>(ZNetPeer peer, long playerId, string operation, IOperationCodec<TRequest, TReply> codec, TRequest request)
+    {
+        peer.m_rpc.Send(RequestClient.RequestMethod, operation, playerId.ToString(), codec.EncodeRequest(request));
+        var answer = peer.m_rpc.m_received.Last().Parameters;
+        return ((OperationState)answer[1], (string)answer[2], answer[3] is byte[] bytes ? codec.DecodeReply(bytes) : default);
+    }
+    static (OperationState State, string Code, TeleportGrant Reply) AskBed(ZNetPeer peer, long playerId, string id = "r1") =>
+        Ask(peer, playerId, SessionIntegration.Authorize, new TeleportCodec(), new TeleportRequest(id, Category.Bed, "bed", 200f, 40f, 300f));
+
     [Fact]
     public void Bed_on_the_large_map_takes_the_player_to_the_bed()
     {
@@ -78,6 +88,41 @@ public sealed class MapTeleportTests : PluginHost
 
         Assert.Equal(said, Said);
         Assert.Equal(said == "You travel." ? new Vector3(-50f, 32.6f, 70f) : new Vector3(10f, 32f, 10f), LocalPlayer.transform.position);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void A_peer_asking_for_its_bed_gets_a_grant_there_and_its_completion_closes_it(bool dedicated)
+    {
+        if (dedicated) { GameHost.World(42); ZNet.instance.m_dedicated = true; } else World();
+        Load(); Frames();
+        var peer = GameHost.Peer("Bob", 2002, 7, new Vector3(50f, 32f, 50f));
+
+        var grant = AskBed(peer, 7);
+        Assert.Equal((OperationState.Complete, "7", "r1", new Vector3(200f, 40f, 300f)), (grant.State, grant.Reply.ActorId, grant.Reply.RequestId, new Vector3(grant.Reply.X, grant.Reply.Y, grant.Reply.Z)));
+        var done = Ask(peer, 7, SessionIntegration.Complete, new CompletionCodec(), new TeleportCompletion("r1", grant.Reply.GrantId, true));
+        Assert.Equal((OperationState.Complete, true), (done.State, done.Reply));
+    }
+
+    [Fact]
+    public void A_peers_request_is_refused_for_a_cheat_a_record_not_its_own_a_dead_character_or_an_open_grant()
+    {
+        World(); ZoneSystem.instance.m_locationIcons["StartTemple"] = new Vector3(-50f, 0f, 70f);
+        Load(Cheats + "TeleportToStones = true\n"); Frames();
+        int n = 0;
+        ZNetPeer Peer(long uid, bool admin = false) => GameHost.Peer("P" + uid, uid, uid, new Vector3(50f, 32f, 50f), admin: admin);
+        string Stones(ZNetPeer peer) => Ask(peer, peer.m_uid, SessionIntegration.Authorize, new TeleportCodec(), new TeleportRequest("s" + ++n, Category.Stones, "stones", -50f, 30f, 70f)).Code ?? "granted";
+        var player = Peer(11); var admin = Peer(12, true);
+
+        Assert.Equal(("travelrestricted", "granted"), (Stones(player), Stones(admin)));
+        Plugin.Config.Bind("Cheats", "TeleportToStonesPlayersMay", false).Value = true;
+        Assert.Equal("granted", Stones(player));
+
+        var stranger = Peer(13); ZDOMan.instance.GetZDO(stranger.m_characterID).SetOwner(99);
+        var dead = Peer(14); ZDOMan.instance.GetZDO(dead.m_characterID).Set(ZDOVars.s_dead, true);
+        var busy = Peer(15); AskBed(busy, 15);
+        Assert.Equal(("unavailable", "unavailable", "dead", "busy"), (AskBed(stranger, 13).Code, AskBed(Peer(16), 17).Code, AskBed(dead, 14).Code, AskBed(busy, 15, "r2").Code));
     }
 
     [Fact]
