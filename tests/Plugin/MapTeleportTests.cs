@@ -106,10 +106,10 @@ public sealed class MapTeleportTests : PluginHost
     }
 
     [Fact]
-    public void A_peers_request_is_refused_for_a_cheat_a_record_not_its_own_a_dead_character_or_an_open_grant()
+    public void A_peers_request_is_refused_for_a_cheat_a_boat_it_cannot_show_a_record_not_its_own_a_dead_character_or_an_open_grant()
     {
         World(); ZoneSystem.instance.m_locationIcons["StartTemple"] = new Vector3(-50f, 0f, 70f);
-        Load(Cheats + "TeleportToStones = true\n"); Frames();
+        Load(Cheats + "TeleportToStones = true\nTeleportToBoat = true\n"); Frames();
         int n = 0;
         ZNetPeer Peer(long uid, bool admin = false) => GameHost.Peer("P" + uid, uid, uid, new Vector3(50f, 32f, 50f), admin: admin);
         string Stones(ZNetPeer peer) => Ask(peer, peer.m_uid, SessionIntegration.Authorize, new TeleportCodec(), new TeleportRequest("s" + ++n, Category.Stones, "stones", -50f, 30f, 70f)).Code ?? "granted";
@@ -118,6 +118,7 @@ public sealed class MapTeleportTests : PluginHost
         Assert.Equal(("travelrestricted", "granted"), (Stones(player), Stones(admin)));
         Plugin.Config.Bind("Cheats", "TeleportToStonesPlayersMay", false).Value = true;
         Assert.Equal("granted", Stones(player));
+        Assert.Equal("unavailable", Ask(Peer(18, true), 18, SessionIntegration.Authorize, new TeleportCodec(), new TeleportRequest("b1", Category.Boat, "boat:18:999", 500f, 40f, 500f, true)).Code);
 
         var stranger = Peer(13); ZDOMan.instance.GetZDO(stranger.m_characterID).SetOwner(99);
         var dead = Peer(14); ZDOMan.instance.GetZDO(dead.m_characterID).Set(ZDOVars.s_dead, true);

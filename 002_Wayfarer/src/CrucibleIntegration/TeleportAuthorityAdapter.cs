@@ -236,9 +236,11 @@ internal sealed class TeleportAuthorityAdapter : IDisposable
                 : ZNetScene.instance?.GetPrefab(boat.GetPrefab());
             if (prefab && prefab.GetComponent<Ship>())
                 return Facts(boat!.GetPosition());
-            // A native vehicle whose backing record left this peer's area of
-            // interest is accepted only at its last known point.
-            if (boat is null && request.IsLastKnown) return Facts(position);
+            // A native vehicle whose backing record left the local player's area
+            // of interest is accepted only at its last known point; a remote
+            // peer's vehicle must resolve to a record here.
+            if (boat is null && request.IsLastKnown && context.IsLocal)
+                return Facts(position);
         }
         return Invalid();
     }
